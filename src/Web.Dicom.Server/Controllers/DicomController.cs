@@ -1,10 +1,8 @@
 using Dicom;
 using Dicom.IO.Buffer;
-using Dicom.Printing;
 using Web.Dicom.Server.Models;
 using Prinolin.Library;
 using Prinolin.Library.Encryptor;
-using Prinolin.Library.Security;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
