@@ -28,6 +28,9 @@ namespace Dicom {
         internal string Vr { get; }
 
         internal byte[] Value { get; }
+
+        /// <summary>值的字节</summary>
+        public IByteBuffer Buffer => new MemoryByteBuffer(Value);
     }
 
     /// <summary>

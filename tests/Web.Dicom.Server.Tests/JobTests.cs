@@ -133,9 +133,18 @@ namespace Web.Dicom.Server.Tests {
 
         [Fact]
         public void TestAnswersFirstFragment() {
-            byte[] fragment = server.Client.GetByteArrayAsync("dicom/test?ty=0&et=0&id=" + Uri.EscapeDataString(Path.Combine(ServerFixture.Base, "Data", "jpeg.dcm"))).Result;
+            string folder = Path.Combine(ServerFixture.Root1, "test");
+            ServerFixture.AddDicoms(folder, "jpeg", "1-1");
+            byte[] fragment = server.Client.GetByteArrayAsync("dicom/test?ty=0&et=0&id=" + Uri.EscapeDataString(Path.Combine(folder, "jpeg.dcm"))).Result;
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, fragment.Take(2));
             Assert.Equal(new byte[] { 0xFF, 0xD9 }, fragment.Skip(fragment.Length - 2));
+            // 未压缩：全部像素数据（12 x 16 RGB）
+            byte[] dicom = File.ReadAllBytes(Path.Combine(folder, "1-1.dcm"));
+            byte[] pixels = server.Client.GetByteArrayAsync("dicom/test?ty=0&et=0&id=" + Uri.EscapeDataString(Path.Combine(folder, "1-1.dcm"))).Result;
+            Assert.Equal(dicom.Skip(dicom.Length - 576), pixels);
+            // DICOM 根目录之外的文件
+            string outside = "dicom/test?ty=0&et=0&id=" + Uri.EscapeDataString(Path.Combine(ServerFixture.Base, "Data", "jpeg.dcm"));
+            Assert.Equal(HttpStatusCode.Forbidden, server.Client.GetAsync(outside).Result.StatusCode);
         }
 
         [Fact]

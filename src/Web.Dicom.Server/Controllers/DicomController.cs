@@ -278,10 +278,16 @@ namespace Web.Dicom.Server.Controllers
         [Route("test")]
         public HttpResponseMessage Test(string id, string ty, string et)
         {
-            string di = id;
+            string di = Path.GetFullPath(id);
+            //只打开DICOM根目录下的文件
+            if (!Constant.GetDicomRoot().Exists(root => di.StartsWith(Path.GetFullPath(root.Value).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal)))
+            {
+                return new HttpResponseMessage(HttpStatusCode.Forbidden);
+            }
             DicomFile dc = DicomFile.Open(di);
             DicomItem df = dc.Dataset.GetDicomItem<DicomItem>(DicomTag.PixelData);
-            byte[] bb = (df as DicomFragmentSequence).Fragments[0].Data;
+            //未压缩的像素数据不是片段序列
+            byte[] bb = df is DicomFragmentSequence ? (df as DicomFragmentSequence).Fragments[0].Data : (df as DicomElement).Buffer.Data;
 
             HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
             response.Content = new StreamContent(new MemoryStream(bb));
