@@ -132,6 +132,13 @@ namespace Web.Dicom.Server.Tests {
         }
 
         [Fact]
+        public void ExistsDecryptsIdEncryptedByConstant() {
+            typeof(Web.Dicom.Server.Models.Constant).GetField("Security_Decrypt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            string id = Web.Dicom.Server.Models.Constant.Encrypt(ServerFixture.RegisterID, "3");
+            Assert.Equal(1, (int)server.Get("dicom/exists?ty=0&et=3&id=" + Uri.EscapeDataString(id))["Code"]);
+        }
+
+        [Fact]
         public void TestAnswersFirstFragment() {
             string folder = Path.Combine(ServerFixture.Root1, "test");
             ServerFixture.AddDicoms(folder, "jpeg", "1-1");

@@ -194,14 +194,14 @@ Value;
                 return Parameter.Encrypt(id, "$", 3);
             }
             else if (type.Equals("3")) {
-                // AES
-                if (string.IsNullOrEmpty(Security_Encrypt)) {
-                    Security_Encrypt = Xml.GetConfig("Config_Security_Encrypt", Path_Config).Value;
+                // AES（对称加密，与解密使用同一密钥）
+                if (string.IsNullOrEmpty(Security_Decrypt)) {
+                    Security_Decrypt = Xml.GetConfig("Config_Security_Decrypt", Path_Config).Value;
                 }
                 if (string.IsNullOrEmpty(Security_Vector)) {
                     Security_Vector = Xml.GetConfig("Config_Security_Vector", Path_Config).Value;
                 }
-                if (string.IsNullOrEmpty(Security_Encrypt) || string.IsNullOrEmpty(Security_Vector)) {
+                if (string.IsNullOrEmpty(Security_Decrypt) || string.IsNullOrEmpty(Security_Vector)) {
                     throw new ConfigurationErrorsException("加解密服务配置错误");
                 }
                 return AES.Encrypt(id, Security_Decrypt, Security_Vector);
