@@ -182,9 +182,9 @@ namespace Web.Dicom.Server.Tests {
 
         [Fact]
         public void ErrorAnswersMinusOneAndReachesLogService() {
-            JObject result = server.Get("dicom/files?ty=1&id=" + ServerFixture.Enc("E404"));
+            JObject result = server.Get("dicom/files?ty=3&eti=x&id=" + ServerFixture.Enc("T200"));
             Assert.Equal(-1, (int)result["Code"]);
-            Assert.Contains("dicom/files?ty=1", File.ReadAllText(ServerFixture.ServiceLog));
+            Assert.Contains("dicom/files?ty=3", File.ReadAllText(ServerFixture.ServiceLog));
         }
     }
 }

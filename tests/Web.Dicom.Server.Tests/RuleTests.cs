@@ -36,6 +36,7 @@ namespace Web.Dicom.Server.Tests {
             JObject other = server.Get("dicom/exists?ty=0&et=0&id=02202608010001");
             Assert.Equal(2, JArray.Parse((string)other["Data"]).Count);
             Assert.Equal(0, (int)server.Get("dicom/exists?ty=0&et=0&id=01202608010009")["Code"]);
+            Assert.Equal(0, (int)server.Get("dicom/exists?ty=0&et=0&id=05202608010001")["Code"]);
         }
 
         [Fact]
@@ -85,6 +86,13 @@ namespace Web.Dicom.Server.Tests {
             foreach (string url in new[] { "dicom/file?file=x&id=", "dicom/file?ty=0&id=" + bad + "&file=" + a100 }) {
                 Assert.Equal(HttpStatusCode.InternalServerError, server.Client.GetAsync(url).Result.StatusCode);
             }
+        }
+
+        [Fact]
+        public void ExamIDNotInDatabaseAnswersNoImages() {
+            string e404 = ServerFixture.Enc("E404");
+            Assert.Equal("影像文件不存在", (string)server.Get("dicom/files?ty=1&id=" + e404)["Message"]);
+            Assert.Equal(0, (int)server.Get("dicom/thumb?ty=1&series=" + ServerFixture.Enc("1.2.3.1") + "&id=" + e404)["Code"]);
         }
 
         [Fact]

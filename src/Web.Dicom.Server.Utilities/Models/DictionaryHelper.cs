@@ -115,7 +115,7 @@ namespace Web.Dicom.Server.Models
             var roots = Constant.GetDicomRoot(serverCode);
             if (roots.Count < 1)
             {
-                return null;
+                return new List<Xml>();
             }
             return roots;
         }
@@ -829,6 +829,10 @@ namespace Web.Dicom.Server.Models
                 throw new ConfigurationErrorsException("配置文件不存在");
             }
             string examDirectory = GetDicomDirectoryByExamID(examID);
+            if (examDirectory == null)
+            {
+                return null;
+            }
             dictionaryDirectory = Path.Combine(dictionaryDirectory, examDirectory);
             if (!Directory.Exists(dictionaryDirectory))
             {
@@ -845,6 +849,10 @@ namespace Web.Dicom.Server.Models
         private static string GetDictionaryNameByExamID(string examID)
         {
             string dictionaryDirectory = GetDictionaryDirectoryByExamID(examID);
+            if (dictionaryDirectory == null)
+            {
+                return null;
+            }
             string dictionaryName = Path.Combine(dictionaryDirectory, examID + ".xml");
             return dictionaryName;
         }
@@ -1007,7 +1015,7 @@ namespace Web.Dicom.Server.Models
             var dicomImage = new global::Dicom.Imaging.DicomImage(dicomFileName);
             using (var bitmap = global::Dicom.Imaging.WinFormsImageExtensions.AsClonedBitmap(dicomImage.RenderImage()))
             {
-                System.Drawing.Image image = System.Drawing.Image.FromHbitmap(bitmap.GetHbitmap());
+                System.Drawing.Image image = bitmap;
 
                 //计算宽高比例
                 double width = Convert.ToDouble(image.Width);
@@ -1017,10 +1025,11 @@ namespace Web.Dicom.Server.Models
                 int mHeight = Convert.ToInt32(mWidth * (height / width));
 
                 //生成缩略图
-                image = image.GetThumbnailImage(mWidth, mHeight, null, IntPtr.Zero);
-
-                //保存缩略图
-                image.Save(thumbFileName);
+                using (System.Drawing.Image thumb = image.GetThumbnailImage(mWidth, mHeight, null, IntPtr.Zero))
+                {
+                    //保存缩略图
+                    thumb.Save(thumbFileName);
+                }
             }
             return true;
         }
@@ -1035,6 +1044,10 @@ namespace Web.Dicom.Server.Models
         {
             //获取字典位置
             string directory = GetDictionaryDirectoryByExamID(examID);
+            if (directory == null)
+            {
+                return null;
+            }
             if (!Directory.Exists(directory))
             {
                 Directory.CreateDirectory(directory);
