@@ -33,7 +33,7 @@ namespace Prinolin.Library {
         /// </summary>
         /// <param name="registerID">登记号</param>
         /// <returns></returns>
-        public static string GetRegisterPatrh(string registerID) {
+        public static string GetRegisterPath(string registerID) {
             string year = registerID.Substring(2, 4).TrimStart('0');
             string month = registerID.Substring(6, 2).TrimStart('0');
             string day = registerID.Substring(8, 2).TrimStart('0');

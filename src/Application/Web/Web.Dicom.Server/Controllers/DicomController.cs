@@ -51,7 +51,7 @@ namespace Web.Dicom.Server.Controllers
                     if (string.IsNullOrEmpty(eti))
                         return Newtonsoft.Json.JsonConvert.SerializeObject(Result.Get(0, "参数错误", null));
 
-                    resultValue = DictionaryHelper.GetDictionaryByQueryRetrive(id, eti);
+                    resultValue = DictionaryHelper.GetDictionaryByQueryRetrieve(id, eti);
                 }
                 else if (ty == "3")
                 {
@@ -90,7 +90,7 @@ namespace Web.Dicom.Server.Controllers
                     throw new ArgumentException("参数错误");
                 }
 
-                string filroRootName = null;
+                string fileName = null;
 
                 id = Parameter.Decrypt(id, "$", 3);
                 file = Parameter.Decrypt(file, "$", 3);
@@ -100,30 +100,30 @@ namespace Web.Dicom.Server.Controllers
                 }
                 if (ty == "1")
                 {
-                    filroRootName = DictionaryHelper.GetDicomNameByExamID(id, file);
+                    fileName = DictionaryHelper.GetDicomNameByExamID(id, file);
                 }
                 else if (ty == "2")
                 {
-                    filroRootName = DictionaryHelper.GetDicomNameByQueryRetrive(id, eti, file);
+                    fileName = DictionaryHelper.GetDicomNameByQueryRetrieve(id, eti, file);
                 }
                 else if (ty == "3")
                 {
-                    filroRootName = DictionaryHelper.GetDicomNameByExamTime(eti, id, file);
+                    fileName = DictionaryHelper.GetDicomNameByExamTime(eti, id, file);
                 }
                 else if (Constant.GetIniFirst() == "1")
                 {
-                    filroRootName = DictionaryHelper.GetDicomName(id, file);
+                    fileName = DictionaryHelper.GetDicomName(id, file);
                 }
                 else
                 {
-                    filroRootName = DictionaryHelper.GetDicomNameFromDictionary(id, file);
+                    fileName = DictionaryHelper.GetDicomNameFromDictionary(id, file);
                 }
-                if (string.IsNullOrEmpty(filroRootName))
+                if (string.IsNullOrEmpty(fileName))
                 {
                     throw new Exception("服务端异常");
                 }
 
-                StreamContent dicomStream = DictionaryHelper.GetDicom(filroRootName);
+                StreamContent dicomStream = DictionaryHelper.GetDicom(fileName);
                 if (dicomStream == null)
                 {
                     throw new Exception("服务端异常");
@@ -162,13 +162,13 @@ namespace Web.Dicom.Server.Controllers
                 }
                 id = Parameter.Decrypt(id, "$", 3);
                 file = Parameter.Decrypt(file, "$", 3);
-                string filroRootName = DictionaryHelper.GetImageNameFromDictionary(id, file);
-                if (string.IsNullOrEmpty(filroRootName))
+                string fileName = DictionaryHelper.GetImageNameFromDictionary(id, file);
+                if (string.IsNullOrEmpty(fileName))
                 {
                     return null;
                 }
-                filroRootName = filroRootName.Substring(0, filroRootName.LastIndexOf('.') + 1) + "jpg";
-                StreamContent imageStream = DictionaryHelper.GetDicom(filroRootName);
+                fileName = fileName.Substring(0, fileName.LastIndexOf('.') + 1) + "jpg";
+                StreamContent imageStream = DictionaryHelper.GetDicom(fileName);
                 if (imageStream == null)
                 {
                     return null;
@@ -234,13 +234,13 @@ namespace Web.Dicom.Server.Controllers
                     resultValue = DictionaryHelper.GetThumbNameByRegisterID(id, series);
                 }
 
-                string thumbStrFromIni = DictionaryHelper.GetThumb(resultValue);
-                if (string.IsNullOrEmpty(thumbStrFromIni))
+                string thumb = DictionaryHelper.GetThumb(resultValue);
+                if (string.IsNullOrEmpty(thumb))
                 {
                     result = Result.Get(0, null, null);
                     return Newtonsoft.Json.JsonConvert.SerializeObject(result);
                 }
-                result = Result.Get(1, null, "data:image/jpg;base64," + thumbStrFromIni);
+                result = Result.Get(1, null, "data:image/jpg;base64," + thumb);
                 return Newtonsoft.Json.JsonConvert.SerializeObject(result);
             }
             catch (Exception e)
@@ -278,19 +278,19 @@ namespace Web.Dicom.Server.Controllers
         [Route("test")]
         public HttpResponseMessage Test(string id, string ty, string et)
         {
-            string di = Path.GetFullPath(id);
+            string fileName = Path.GetFullPath(id);
             //只打开DICOM根目录下的文件
-            if (!Constant.GetDicomRoot().Exists(root => di.StartsWith(Path.GetFullPath(root.Value).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal)))
+            if (!Constant.GetDicomRoot().Exists(root => fileName.StartsWith(Path.GetFullPath(root.Value).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal)))
             {
                 return new HttpResponseMessage(HttpStatusCode.Forbidden);
             }
-            DicomFile dc = DicomFile.Open(di);
-            DicomItem df = dc.Dataset.GetDicomItem<DicomItem>(DicomTag.PixelData);
+            DicomFile dicomFile = DicomFile.Open(fileName);
+            DicomItem pixelData = dicomFile.Dataset.GetDicomItem<DicomItem>(DicomTag.PixelData);
             //未压缩的像素数据不是片段序列
-            byte[] bb = df is DicomFragmentSequence ? (df as DicomFragmentSequence).Fragments[0].Data : (df as DicomElement).Buffer.Data;
+            byte[] bytes = pixelData is DicomFragmentSequence ? (pixelData as DicomFragmentSequence).Fragments[0].Data : (pixelData as DicomElement).Buffer.Data;
 
             HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
-            response.Content = new StreamContent(new MemoryStream(bb));
+            response.Content = new StreamContent(new MemoryStream(bytes));
             response.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             return response;
         }

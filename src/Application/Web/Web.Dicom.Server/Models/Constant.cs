@@ -24,14 +24,14 @@ namespace Web.Dicom.Server.Models {
         /// <returns></returns>
         public static List<Xml> GetDicomRoot(string serverCode = null) {
             List<Xml> roots = new List<Xml>();
-            Xml one = Xml.GetConfig("Config_Root_Dicom", Path_Config);
-            if (one.Children.Count < 1) {
+            Xml config = Xml.GetConfig("Config_Root_Dicom", Path_Config);
+            if (config.Children.Count < 1) {
                 return roots;
             }
             if (string.IsNullOrEmpty(serverCode)) {
-                return one.Children;
+                return config.Children;
             }
-            foreach (Xml root in one.Children) {
+            foreach (Xml root in config.Children) {
                 if (root.ServerCode.IndexOf(serverCode) >= 0) {
                     roots.Add(root);
                 }
@@ -283,7 +283,7 @@ Value;
                 return null;
             }
             if (string.IsNullOrEmpty(examID)) {
-                return Register.GetRegisterPatrh(registerID);
+                return Register.GetRegisterPath(registerID);
             }
             string year = registerID.Substring(2, 4);
             string month = registerID.Substring(6, 2);

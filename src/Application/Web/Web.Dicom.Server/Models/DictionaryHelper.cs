@@ -29,22 +29,22 @@ namespace Web.Dicom.Server.Models
         /// <returns>字典</returns>
         public static string GetDictionaryByRegisterID(string registerID)
         {
-            string IniDictionary;
+            string dictionary;
             if (Constant.GetIniFirst() == "1")
             {
-                IniDictionary = GetIniDictionaryByRegisterID(registerID);
-                if (string.IsNullOrEmpty(IniDictionary) || IniDictionary.Equals("[]"))
+                dictionary = GetIniDictionaryByRegisterID(registerID);
+                if (string.IsNullOrEmpty(dictionary) || dictionary.Equals("[]"))
                 {
-                    IniDictionary = GetXmlDictionaryByRegisterID(registerID);
+                    dictionary = GetXmlDictionaryByRegisterID(registerID);
                 }
             }
             else
             {
-                IniDictionary = GetXmlDictionaryByRegisterID(registerID);
+                dictionary = GetXmlDictionaryByRegisterID(registerID);
             }
-            if (!string.IsNullOrEmpty(IniDictionary) && IniDictionary != "[]")
+            if (!string.IsNullOrEmpty(dictionary) && dictionary != "[]")
             {
-                return IniDictionary.Replace("@", string.Empty);
+                return dictionary.Replace("@", string.Empty);
             }
             return null;
         }
@@ -95,10 +95,10 @@ namespace Web.Dicom.Server.Models
         /// <param name="accession">检查号</param>
         /// <param name="examTime">检查时间</param>
         /// <returns>字典</returns>
-        public static string GetDictionaryByQueryRetrive(string accession, string examTime)
+        public static string GetDictionaryByQueryRetrieve(string accession, string examTime)
         {
-            string dictionaryName = GetDictionaryNameByQueryRetrive(accession, examTime);
-            List<string> dicomNameList = GetDicomNamesByQueryRetrive(accession, examTime);
+            string dictionaryName = GetDictionaryNameByQueryRetrieve(accession, examTime);
+            List<string> dicomNameList = GetDicomNamesByQueryRetrieve(accession, examTime);
             string dictionary = GetDictionary(dicomNameList, dictionaryName);
             if (!string.IsNullOrEmpty(dictionary) && !dictionary.Equals("[]"))
             {
@@ -169,10 +169,10 @@ namespace Web.Dicom.Server.Models
         private static List<string> GetDicomNameList(string examTime, string id)
         {
             //检查分割
-            var dataTime = DateTime.Parse(examTime);
-            string year = Constant.GetYear(dataTime);
-            string month = Constant.GetMonth(dataTime);
-            string day = Constant.GetDay(dataTime);
+            var dateTime = DateTime.Parse(examTime);
+            string year = Constant.GetYear(dateTime);
+            string month = Constant.GetMonth(dateTime);
+            string day = Constant.GetDay(dateTime);
             string relative = Path.Combine(year, month, day, id);
             List<string> dicomNameList = new List<string>();
 
@@ -203,25 +203,25 @@ namespace Web.Dicom.Server.Models
         /// <returns>DICOM文件夹队列</returns>
         private static List<string> GetDicomDirectoryListByRegisterID(string registerID)
         {
-            List<string> dicomNameList = new List<string>();
+            List<string> directoryList = new List<string>();
 
             string servercode = Register.GetServerCode(registerID);
             var roots = GetRootDirectoryList(servercode);
             if (roots.Count < 1)
             {
-                return dicomNameList;
+                return directoryList;
             }
 
-            var relative = Register.GetRegisterPatrh(registerID);
+            var relative = Register.GetRegisterPath(registerID);
             foreach (var item in roots)
             {
                 string path = Path.Combine(item.Value, relative);
-                if (Directory.Exists(path) && !dicomNameList.Contains(path))
+                if (Directory.Exists(path) && !directoryList.Contains(path))
                 {
-                    dicomNameList.Add(path);
+                    directoryList.Add(path);
                 }
             }
-            return dicomNameList;
+            return directoryList;
         }
 
         /// <summary>
@@ -342,7 +342,7 @@ namespace Web.Dicom.Server.Models
         /// <param name="accession">登记号</param>
         /// <param name="examTime">检查时间</param>
         /// <returns>DICOM文件夹队列</returns>
-        private static List<string> GetDicomDirectoriesByQueryRetrive(string accession, string examTime)
+        private static List<string> GetDicomDirectoriesByQueryRetrieve(string accession, string examTime)
         {
             List<string> directories = new List<string>();
 
@@ -373,11 +373,11 @@ namespace Web.Dicom.Server.Models
         /// <param name="accession">登记号</param>
         /// <param name="examTime">检查时间</param>
         /// <returns>DICOM文件队列</returns>
-        private static List<string> GetDicomNamesByQueryRetrive(string accession, string examTime)
+        private static List<string> GetDicomNamesByQueryRetrieve(string accession, string examTime)
         {
             List<string> names = new List<string>();
 
-            var directories = GetDicomDirectoriesByQueryRetrive(accession, examTime);
+            var directories = GetDicomDirectoriesByQueryRetrieve(accession, examTime);
             directories.ForEach(directory =>
             {
                 var infos = Directory.GetFiles(directory, "*.dcm", SearchOption.TopDirectoryOnly);
@@ -397,9 +397,9 @@ namespace Web.Dicom.Server.Models
         /// <param name="examTime">检查时间</param>
         /// <param name="fileID">文件标识</param>
         /// <returns>DICOM文件</returns>
-        public static string GetDicomNameByQueryRetrive(string accession, string examTime, string fileID)
+        public static string GetDicomNameByQueryRetrieve(string accession, string examTime, string fileID)
         {
-            string dictionaryName = GetDictionaryNameByQueryRetrive(accession, examTime);
+            string dictionaryName = GetDictionaryNameByQueryRetrieve(accession, examTime);
             XDocument document = XDocument.Load(dictionaryName);
             List<XElement> elements = document.Root.XPathSelectElements("Study/Series/Instance").ToList();
             foreach (var element in elements)
@@ -424,10 +424,10 @@ namespace Web.Dicom.Server.Models
         public static string GetDicomNameByExamTime(string examTime, string id, string file)
         {
             //检查分割
-            var dataTime = DateTime.Parse(examTime);
-            string year = Constant.GetYear(dataTime);
-            string month = Constant.GetMonth(dataTime);
-            string day = Constant.GetDay(dataTime);
+            var dateTime = DateTime.Parse(examTime);
+            string year = Constant.GetYear(dateTime);
+            string month = Constant.GetMonth(dateTime);
+            string day = Constant.GetDay(dateTime);
             string relative = Path.Combine(year, month, day, id);
             List<string> directoryList = new List<string>();
 
@@ -465,9 +465,9 @@ namespace Web.Dicom.Server.Models
         public static string GetDicomName(string registerID, string fileID)
         {
             //转换登记号
-            var controlDirectories = GetDicomDirectoryListByRegisterID(registerID);
+            var directories = GetDicomDirectoryListByRegisterID(registerID);
             //遍历所有目录
-            foreach (var directory in controlDirectories)
+            foreach (var directory in directories)
             {
                 string dicomName = Path.Combine(directory, fileID);
                 if (File.Exists(dicomName))
@@ -882,7 +882,7 @@ namespace Web.Dicom.Server.Models
         /// <param name="accession">OSS_GET_KEY的Parameter</param>
         /// <param name="examTime">检查日期</param>
         /// <returns>DICOM字典名称</returns>
-        private static string GetDictionaryDirectoryByQueryRetrive(string accession, string examTime)
+        private static string GetDictionaryDirectoryByQueryRetrieve(string accession, string examTime)
         {
             string dictionaryDirectory = Constant.Path_Dictionary;
             if (string.IsNullOrEmpty(dictionaryDirectory))
@@ -904,9 +904,9 @@ namespace Web.Dicom.Server.Models
         /// <param name="accession">OSS_GET_KEY的Parameter</param>
         /// <param name="examTime">检查日期</param>
         /// <returns>DICOM字典名称</returns>
-        private static string GetDictionaryNameByQueryRetrive(string accession, string examTime)
+        private static string GetDictionaryNameByQueryRetrieve(string accession, string examTime)
         {
-            string dictionaryDirectory = GetDictionaryDirectoryByQueryRetrive(accession, examTime);
+            string dictionaryDirectory = GetDictionaryDirectoryByQueryRetrieve(accession, examTime);
             return Path.Combine(dictionaryDirectory, accession + ".xml");
         }
 
@@ -918,12 +918,12 @@ namespace Web.Dicom.Server.Models
         /// <returns>DICOM字典</returns>
         private static string GetDictionaryNameByExamTime(string examTime, string id)
         {
-            var dataTime = DateTime.Parse(examTime);
+            var dateTime = DateTime.Parse(examTime);
             string dictionaryDirectory = Constant.Path_Dictionary;
             //检查分割
-            string year = Constant.GetYear(dataTime);
-            string month = Constant.GetMonth(dataTime);
-            string day = Constant.GetDay(dataTime);
+            string year = Constant.GetYear(dateTime);
+            string month = Constant.GetMonth(dateTime);
+            string day = Constant.GetDay(dateTime);
             dictionaryDirectory = Path.Combine(dictionaryDirectory, year, month, day, id);
             if (!Directory.Exists(dictionaryDirectory))
             {
@@ -1082,11 +1082,11 @@ namespace Web.Dicom.Server.Models
         /// <returns>缩略图</returns>
         public static string GetThumbNameByExamTime(string examTime, string id, string series)
         {
-            var dataTime = DateTime.Parse(examTime);
+            var dateTime = DateTime.Parse(examTime);
             //检查分割
-            string year = Constant.GetYear(dataTime);
-            string month = Constant.GetMonth(dataTime);
-            string day = Constant.GetDay(dataTime);
+            string year = Constant.GetYear(dateTime);
+            string month = Constant.GetMonth(dateTime);
+            string day = Constant.GetDay(dateTime);
             string directory = Path.Combine(Constant.Path_Dictionary, year, month, day, id);
             if (!Directory.Exists(directory))
             {
@@ -1130,7 +1130,7 @@ namespace Web.Dicom.Server.Models
             List<Dictionary<string, object>> studyDictionarys = new List<Dictionary<string, object>>();
 
             //遍历所有行
-            for (int ilines = 0, lengthg = lines.Count; ilines < lengthg; ilines++)
+            for (int ilines = 0, length = lines.Count; ilines < length; ilines++)
             {
                 //当前行
                 string line = lines[ilines];
@@ -1170,7 +1170,7 @@ namespace Web.Dicom.Server.Models
             List<Dictionary<string, object>> seriesDictionarys = new List<Dictionary<string, object>>();
 
             //遍历所有行
-            for (int ilines = 0, lengthg = lines.Count; ilines < lengthg; ilines++)
+            for (int ilines = 0, length = lines.Count; ilines < length; ilines++)
             {
                 //当前行
                 string line = lines[ilines];
@@ -1215,7 +1215,7 @@ namespace Web.Dicom.Server.Models
             List<Dictionary<string, object>> instanceDictionarys = new List<Dictionary<string, object>>();
 
             //遍历所有行
-            for (int ilines = 0, lengthg = lines.Count; ilines < lengthg; ilines++)
+            for (int ilines = 0, length = lines.Count; ilines < length; ilines++)
             {
                 //当前行
                 string line = lines[ilines];
@@ -1234,7 +1234,7 @@ namespace Web.Dicom.Server.Models
                 }
 
                 //查找图片
-                for (int ii = ilines + 1; ii < lengthg; ii++)
+                for (int ii = ilines + 1; ii < length; ii++)
                 {
                     line = lines[ii];
                     if (line.StartsWith("[se"))
