@@ -167,7 +167,7 @@ namespace Web.Dicom.Server.Controllers
                 {
                     return null;
                 }
-                fileName = fileName.Substring(0, fileName.LastIndexOf('.') + 1) + "jpg";
+                fileName = fileName.Substring(0, fileName.LastIndexOf('.') + 1) + Constant.Type_File_Dicom_Image;
                 StreamContent imageStream = DictionaryHelper.GetDicom(fileName);
                 if (imageStream == null)
                 {

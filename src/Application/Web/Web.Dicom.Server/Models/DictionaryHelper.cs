@@ -664,7 +664,7 @@ namespace Web.Dicom.Server.Models
                     seriesElement.SetAttributeValue("First", number);
                     dictionaryInner["number"] = number.ToString();
                     dictionaryInner["dicom"] = dicomName;
-                    dictionaryInner["thumb"] = Path.Combine(new FileInfo(dicomDictionaryName).DirectoryName, dicomDictionary.SeriesUID + ".jpg");
+                    dictionaryInner["thumb"] = Path.Combine(new FileInfo(dicomDictionaryName).DirectoryName, dicomDictionary.SeriesUID + "." + Constant.Type_File_Dicom_Thumb);
                 }
             }
             
@@ -755,7 +755,7 @@ namespace Web.Dicom.Server.Models
                     seriesElement.SetAttributeValue("First", number);
                     dictionaryInner["number"] = number.ToString();
                     dictionaryInner["dicom"] = dicomName;
-                    dictionaryInner["thumb"] = Path.Combine(new FileInfo(dicomDictionaryName).DirectoryName, dicomDictionary.SeriesUID + ".jpg");
+                    dictionaryInner["thumb"] = Path.Combine(new FileInfo(dicomDictionaryName).DirectoryName, dicomDictionary.SeriesUID + "." + Constant.Type_File_Dicom_Thumb);
                 }
             }
 
@@ -813,7 +813,7 @@ namespace Web.Dicom.Server.Models
             {
                 Directory.CreateDirectory(dictionaryDirectory);
             }
-            return Path.Combine(dictionaryDirectory, registerID + ".xml");
+            return Path.Combine(dictionaryDirectory, registerID + "." + Constant.Type_File_Dicom_Dictionary);
         }
 
         /// <summary>
@@ -853,7 +853,7 @@ namespace Web.Dicom.Server.Models
             {
                 return null;
             }
-            string dictionaryName = Path.Combine(dictionaryDirectory, examID + ".xml");
+            string dictionaryName = Path.Combine(dictionaryDirectory, examID + "." + Constant.Type_File_Dicom_Dictionary);
             return dictionaryName;
         }
 
@@ -907,7 +907,7 @@ namespace Web.Dicom.Server.Models
         private static string GetDictionaryNameByQueryRetrieve(string accession, string examTime)
         {
             string dictionaryDirectory = GetDictionaryDirectoryByQueryRetrieve(accession, examTime);
-            return Path.Combine(dictionaryDirectory, accession + ".xml");
+            return Path.Combine(dictionaryDirectory, accession + "." + Constant.Type_File_Dicom_Dictionary);
         }
 
         /// <summary>
@@ -929,7 +929,7 @@ namespace Web.Dicom.Server.Models
             {
                 Directory.CreateDirectory(dictionaryDirectory);
             }
-            string dictionaryName = Path.Combine(dictionaryDirectory, id + ".xml");
+            string dictionaryName = Path.Combine(dictionaryDirectory, id + "." + Constant.Type_File_Dicom_Dictionary);
             return dictionaryName;
         }
 
@@ -1052,7 +1052,7 @@ namespace Web.Dicom.Server.Models
             {
                 Directory.CreateDirectory(directory);
             }
-            string thumbName = Path.Combine(directory, seriesID + ".jpg");
+            string thumbName = Path.Combine(directory, seriesID + "." + Constant.Type_File_Dicom_Thumb);
             return thumbName;
         }
 
@@ -1070,7 +1070,7 @@ namespace Web.Dicom.Server.Models
             {
                 Directory.CreateDirectory(directory);
             }
-            return Path.Combine(directory, seriesID + ".jpg");
+            return Path.Combine(directory, seriesID + "." + Constant.Type_File_Dicom_Thumb);
         }
 
         /// <summary>
@@ -1092,7 +1092,7 @@ namespace Web.Dicom.Server.Models
             {
                 Directory.CreateDirectory(directory);
             }
-            var thumbName = Path.Combine(directory, series + ".jpg");
+            var thumbName = Path.Combine(directory, series + "." + Constant.Type_File_Dicom_Thumb);
             return thumbName;
         }
         #endregion
