@@ -116,11 +116,10 @@ namespace Web.Dicom.Server.Controllers
             try 
             {
                 CompressConfig config = Constant.GetCompressConfig();
-                double days = Convert.ToDouble(config.Expire);
                 string[] files = Directory.GetFiles(config.CompressPath);
                 foreach (string file in files)
                 {
-                    if (File.GetCreationTime(file).AddDays(days) < DateTime.Now)
+                    if (File.GetCreationTime(file).AddDays(config.Expire) < DateTime.Now)
                     {
                         File.Delete(file); 
                     }

@@ -14,7 +14,6 @@ namespace Web.Dicom.Server.Models {
         public const string Type_File_Dicom_Thumb = "jpg";
         public const string Type_File_Dicom_Image = "jpg";
         public const string Type_File_Dicom_Dictionary = "xml";
-        private static string Security_Encrypt = null;
         private static string Security_Decrypt = null;
         private static string Security_Vector = null;
         /// <summary>

@@ -156,8 +156,7 @@ namespace Web.Dicom.Server.Models
                     dicomNameList.AddRange(files);
                 }
             }
-            dicomNameList = DuplicateRemoval(dicomNameList);
-            return dicomNameList;
+            return DuplicateRemoval(dicomNameList);
         }
 
         /// <summary>
@@ -192,8 +191,7 @@ namespace Web.Dicom.Server.Models
                     }
                 }
             }
-            dicomNameList = DuplicateRemoval(dicomNameList);
-            return dicomNameList;
+            return DuplicateRemoval(dicomNameList);
         }
 
         /// <summary>
@@ -242,8 +240,7 @@ namespace Web.Dicom.Server.Models
                     dicomNameList.AddRange(files);
                 }
             }
-            dicomNameList = DuplicateRemoval(dicomNameList);
-            return dicomNameList;
+            return DuplicateRemoval(dicomNameList);
         }
 
         /// <summary>
@@ -309,8 +306,7 @@ namespace Web.Dicom.Server.Models
             List<string> directoryList = GetDicomDirectoryList(examDirectory);
 
             //遍历获取所有DICOM名称
-            List<string> dicomNameList = GetDicomNameList(directoryList);
-            return dicomNameList;
+            return GetDicomNameList(directoryList);
         }
 
         /// <summary>
@@ -534,9 +530,7 @@ namespace Web.Dicom.Server.Models
             }
 
             //读取
-            var stream = new MemoryStream(File.ReadAllBytes(dicomFileName));
-            var hsc = new StreamContent(stream);
-            return hsc;
+            return new StreamContent(new MemoryStream(File.ReadAllBytes(dicomFileName)));
         }
         #endregion
 
@@ -613,7 +607,6 @@ namespace Web.Dicom.Server.Models
         private static string SetDictionary(string dicomDictionaryName, string registerID)
         {
             var dictionaryArray = new Dictionary<string, Dictionary<string, string>>();
-            string dictionary = null;
             List<string> dicomNameList = GetDicomNameListByRegisterID(registerID);
             List<XElement> studyElements = new List<XElement>();
             foreach (var dicomName in dicomNameList)
@@ -658,7 +651,7 @@ namespace Web.Dicom.Server.Models
                     dictionaryInner = new Dictionary<string, string> { { "number", "100" } };
                     dictionaryArray[dicomDictionary.SeriesUID] = dictionaryInner;
                 }
-                int number = Convert.ToInt32(dicomDictionary.InstanceNumber);
+                int number = dicomDictionary.InstanceNumber;
                 if (number <= Convert.ToInt32(dictionaryInner["number"]) && number > 0)
                 {
                     seriesElement.SetAttributeValue("First", number);
@@ -692,8 +685,7 @@ namespace Web.Dicom.Server.Models
             document.Save(dicomDictionaryName);
 
             //转换JSON
-            dictionary = JsonConvert.SerializeObject(document.Root.Elements());
-            return dictionary;
+            return JsonConvert.SerializeObject(document.Root.Elements());
         }
 
         /// <summary>
@@ -705,7 +697,6 @@ namespace Web.Dicom.Server.Models
         private static string SetDictionary(List<string> dicomNameList, string dicomDictionaryName)
         {
             var dictionaryArray = new Dictionary<string, Dictionary<string, string>>();
-            string dictionary = null;
             List<XElement> studyElements = new List<XElement>();
             foreach (var dicomName in dicomNameList)
             {
@@ -749,7 +740,7 @@ namespace Web.Dicom.Server.Models
                     dictionaryInner = new Dictionary<string, string> { { "number", "100000" } };
                     dictionaryArray[dicomDictionary.SeriesUID] = dictionaryInner;
                 }
-                int number = Convert.ToInt32(dicomDictionary.InstanceNumber);
+                int number = dicomDictionary.InstanceNumber;
                 if (number <= Convert.ToInt32(dictionaryInner["number"]))
                 {
                     seriesElement.SetAttributeValue("First", number);
@@ -779,8 +770,7 @@ namespace Web.Dicom.Server.Models
             document.Save(dicomDictionaryName);
 
             //转换JSON
-            dictionary = JsonConvert.SerializeObject(document.Root.Elements());
-            return dictionary;
+            return JsonConvert.SerializeObject(document.Root.Elements());
         }
 
         /// <summary>
@@ -853,8 +843,7 @@ namespace Web.Dicom.Server.Models
             {
                 return null;
             }
-            string dictionaryName = Path.Combine(dictionaryDirectory, examID + "." + Constant.Type_File_Dicom_Dictionary);
-            return dictionaryName;
+            return Path.Combine(dictionaryDirectory, examID + "." + Constant.Type_File_Dicom_Dictionary);
         }
 
         /// <summary>
@@ -929,8 +918,7 @@ namespace Web.Dicom.Server.Models
             {
                 Directory.CreateDirectory(dictionaryDirectory);
             }
-            string dictionaryName = Path.Combine(dictionaryDirectory, id + "." + Constant.Type_File_Dicom_Dictionary);
-            return dictionaryName;
+            return Path.Combine(dictionaryDirectory, id + "." + Constant.Type_File_Dicom_Dictionary);
         }
 
         /// <summary>
@@ -990,8 +978,7 @@ namespace Web.Dicom.Server.Models
                 return null;
             }
             //转换Base64
-            string thumb = Prinolin.Library.Image.ToBase64(thumbFileName);
-            return thumb;
+            return Prinolin.Library.Image.ToBase64(thumbFileName);
         }
 
         /// <summary>
@@ -1007,25 +994,22 @@ namespace Web.Dicom.Server.Models
             }
             //获取缩略图
             var file = global::Dicom.DicomFile.OpenAsync(dicomFileName).Result;
-            var dataset = file.Dataset;
-            if (!dataset.Contains(global::Dicom.DicomTag.PixelData))
+            if (!file.Dataset.Contains(global::Dicom.DicomTag.PixelData))
             {
                 return false;
             }
             var dicomImage = new global::Dicom.Imaging.DicomImage(dicomFileName);
             using (var bitmap = global::Dicom.Imaging.WinFormsImageExtensions.AsClonedBitmap(dicomImage.RenderImage()))
             {
-                System.Drawing.Image image = bitmap;
-
                 //计算宽高比例
-                double width = Convert.ToDouble(image.Width);
-                double height = Convert.ToDouble(image.Height);
+                double width = bitmap.Width;
+                double height = bitmap.Height;
                 int mWidth = 128;
                 //计算缩放比例
                 int mHeight = Convert.ToInt32(mWidth * (height / width));
 
                 //生成缩略图
-                using (System.Drawing.Image thumb = image.GetThumbnailImage(mWidth, mHeight, null, IntPtr.Zero))
+                using (System.Drawing.Image thumb = bitmap.GetThumbnailImage(mWidth, mHeight, null, IntPtr.Zero))
                 {
                     //保存缩略图
                     thumb.Save(thumbFileName);
@@ -1052,8 +1036,7 @@ namespace Web.Dicom.Server.Models
             {
                 Directory.CreateDirectory(directory);
             }
-            string thumbName = Path.Combine(directory, seriesID + "." + Constant.Type_File_Dicom_Thumb);
-            return thumbName;
+            return Path.Combine(directory, seriesID + "." + Constant.Type_File_Dicom_Thumb);
         }
 
         /// <summary>
@@ -1092,8 +1075,7 @@ namespace Web.Dicom.Server.Models
             {
                 Directory.CreateDirectory(directory);
             }
-            var thumbName = Path.Combine(directory, series + "." + Constant.Type_File_Dicom_Thumb);
-            return thumbName;
+            return Path.Combine(directory, series + "." + Constant.Type_File_Dicom_Thumb);
         }
         #endregion
 
