@@ -27,17 +27,11 @@ namespace Web.Dicom.Server {
                 for (int i = 0, len = roots.Count; i < len; i++) {
                     Xml root = roots[i];
                     Prinolin.Library.Result res = Prinolin.Library.Netuse.Connect(root, logFile);
-                    File.AppendAllText(logFile, string.Join(string.Empty, new string[] { "\r\n", "Result => " + (res.Code
-
-.Equals(1) ? "True" : "False"), string.IsNullOrEmpty(res.Message) ? string.Empty : "\r\nMessage => " + res.Message }))
-
-;
+                    File.AppendAllText(logFile, string.Join(string.Empty, new string[] { "\r\n", "Result => " + (res.Code.Equals(1) ? "True" : "False"), string.IsNullOrEmpty(res.Message) ? string.Empty : "\r\nMessage => " + res.Message }));
                 }
             }
             catch (Exception ex) {
-                File.AppendAllText(logFile, DateTime.Now.ToString() + " Application_Start Exception: \r\n" + ex
-
-.Message + "\r\n" + ex.StackTrace + "\r\n");
+                File.AppendAllText(logFile, DateTime.Now.ToString() + " Application_Start Exception: \r\n" + ex.Message + "\r\n" + ex.StackTrace + "\r\n");
             }
         }
     }

@@ -100,22 +100,12 @@ namespace Web.Dicom.Server.Models {
             if (roots.Count > 0) {
                 roots.ForEach(root => { config.DicomPath.Add(root.Value); });
             }
-            config.ViewerPath = Prinolin.Library.Config.Xml.GetConfig("Config_Path_Viewer", Path_Config).
-
-Value;
-            config.UncompressPath = Prinolin.Library.Config.Xml.GetConfig("Config_Path_Uncompress",
-
- Path_Config).Value;
-            config.CompressPath = Prinolin.Library.Config.Xml.GetConfig("Config_Path_Compress", Path_Config)
-
-.Value;
-            config.DownloadPath = Prinolin.Library.Config.Xml.GetConfig("Config_Path_Download", Path_Config)
-
-.Value;
+            config.ViewerPath = Prinolin.Library.Config.Xml.GetConfig("Config_Path_Viewer", Path_Config).Value;
+            config.UncompressPath = Prinolin.Library.Config.Xml.GetConfig("Config_Path_Uncompress", Path_Config).Value;
+            config.CompressPath = Prinolin.Library.Config.Xml.GetConfig("Config_Path_Compress", Path_Config).Value;
+            config.DownloadPath = Prinolin.Library.Config.Xml.GetConfig("Config_Path_Download", Path_Config).Value;
             string type = Prinolin.Library.Config.Xml.GetConfig("Config_Type_Compress", Path_Config).Value;
-            string expire = Prinolin.Library.Config.Xml.GetConfig("Config_Retention_Days",
-
- Path_Config).Value;
+            string expire = Prinolin.Library.Config.Xml.GetConfig("Config_Retention_Days", Path_Config).Value;
             config.CompressType = string.IsNullOrEmpty(type) ? "zip" : type;
             config.Expire = string.IsNullOrEmpty(expire) ? 7 : Convert.ToInt32(expire);
             return config;
@@ -299,13 +289,9 @@ Value;
         /// <param name="paramString"></param>
         /// <param name="functionString"></param>
         /// <returns></returns>
-        public static Prinolin.Library.Result ExceptionHandler(Exception ex, string paramString, string
-
- functionString) {
+        public static Prinolin.Library.Result ExceptionHandler(Exception ex, string paramString, string functionString) {
             Prinolin.Library.Result result = Prinolin.Library.Result.Get(-1, "服务端异常", null);
-            Prinolin.Library.Log.Error(GetLogAdd(), Application_Name, functionString, paramString, "服务端异常", ex
-
-.Message, ex.StackTrace, "");
+            Prinolin.Library.Log.Error(GetLogAdd(), Application_Name, functionString, paramString, "服务端异常", ex.Message, ex.StackTrace, "");
             return result;
         }
     }
