@@ -127,7 +127,7 @@ namespace Web.Dicom.Server.Models
         /// <returns>文件夹</returns>
         private static List<string> GetDicomDirectoryList(string relativePath, string serverCode = null)
         {
-			var roots = GetRootDirectoryList(serverCode);
+            var roots = GetRootDirectoryList(serverCode);
             List<string> directoryList = new List<string>();
             foreach (var root in roots)
             {
