@@ -112,12 +112,7 @@ namespace Web.Dicom.Server.Models
 
         private static List<Xml> GetRootDirectoryList(string serverCode = null)
         {
-            var roots = Constant.GetDicomRoot(serverCode);
-            if (roots.Count < 1)
-            {
-                return new List<Xml>();
-            }
-            return roots;
+            return Constant.GetDicomRoot(serverCode);
         }
 
         /// <summary>
