@@ -287,7 +287,7 @@ namespace Web.Dicom.Server.Controllers
             DicomFile dicomFile = DicomFile.Open(fileName);
             DicomItem pixelData = dicomFile.Dataset.GetDicomItem<DicomItem>(DicomTag.PixelData);
             //未压缩的像素数据不是片段序列
-            byte[] bytes = pixelData is DicomFragmentSequence ? (pixelData as DicomFragmentSequence).Fragments[0].Data : (pixelData as DicomElement).Buffer.Data;
+            byte[] bytes = pixelData is DicomFragmentSequence fragments ? fragments.Fragments[0].Data : (pixelData as DicomElement).Buffer.Data;
 
             HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
             response.Content = new StreamContent(new MemoryStream(bytes));
