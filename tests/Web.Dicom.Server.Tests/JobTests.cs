@@ -100,6 +100,10 @@ namespace Web.Dicom.Server.Tests {
             server.Get("dicom/files?ty=0&id=" + Id);
             string image = server.Client.GetStringAsync("dicom/image?ty=0&id=" + Id + "&file=" + ServerFixture.Enc("1-2.dcm")).Result;
             Assert.Equal("jpeg 1-2", image);
+            foreach (string missing in new[] { "1-1.dcm", "9-9.dcm" }) {
+                string url = "dicom/image?ty=0&id=" + Id + "&file=" + ServerFixture.Enc(missing);
+                Assert.Equal("服务端异常", server.Client.GetAsync(url).Result.Content.ReadAsStringAsync().Result);
+            }
         }
 
         [Fact]

@@ -165,13 +165,13 @@ namespace Web.Dicom.Server.Controllers
                 string fileName = DictionaryHelper.GetImageNameFromDictionary(id, file);
                 if (string.IsNullOrEmpty(fileName))
                 {
-                    return null;
+                    throw new Exception("服务端异常");
                 }
                 fileName = fileName.Substring(0, fileName.LastIndexOf('.') + 1) + Constant.Type_File_Dicom_Image;
                 StreamContent imageStream = DictionaryHelper.GetDicom(fileName);
                 if (imageStream == null)
                 {
-                    return null;
+                    throw new Exception("服务端异常");
                 }
                 HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
                 response.Content = imageStream;
